@@ -1190,11 +1190,7 @@ namespace plugins
             return dest;
         }
 
-        /// <summary>
-        /// The parameter is the batch-query response type, yet the Item is compared against the
-        /// range list type.
-        /// </summary>
-        public nfsetipos.ConsultarNfseFaixaResposta ConverteConsultarNfseResposta(nfse_quasar.ConsultarLoteRpsResposta orig)
+        public nfsetipos.ConsultarNfseFaixaResposta ConverteConsultarNfseResposta(nfse_quasar.ConsultarNfseFaixaResposta orig)
         {
             nfsetipos.ConsultarNfseFaixaResposta dest = new nfsetipos.ConsultarNfseFaixaResposta();
             if (orig.Item.GetType() == typeof(nfse_quasar.ListaMensagemRetorno))
@@ -1418,33 +1414,31 @@ namespace plugins
                     destValores.ValorServicos = origValores.ValorServicos;
                     destValores.ValorDeducoesSpecified = origValores.ValorDeducoesSpecified;
                     destValores.ValorDeducoes = origValores.ValorDeducoes;
-                    // From here on the values are copied from destValores to itself, so only
-                    // ValorServicos and ValorDeducoes come from the service.
-                    destValores.ValorPisSpecified = destValores.ValorPisSpecified;
-                    destValores.ValorPis = destValores.ValorPis;
-                    destValores.ValorCofinsSpecified = destValores.ValorCofinsSpecified;
-                    destValores.ValorCofins = destValores.ValorCofins;
-                    destValores.ValorInssSpecified = destValores.ValorInssSpecified;
-                    destValores.ValorInss = destValores.ValorInss;
-                    destValores.ValorIrSpecified = destValores.ValorIrSpecified;
-                    destValores.ValorIr = destValores.ValorIr;
-                    destValores.ValorCsllSpecified = destValores.ValorCsllSpecified;
-                    destValores.ValorCsll = destValores.ValorCsll;
-                    destValores.OutrasRetencoesSpecified = destValores.OutrasRetencoesSpecified;
-                    destValores.OutrasRetencoes = destValores.OutrasRetencoes;
-                    destValores.ValorIssSpecified = destValores.ValorIssSpecified;
-                    destValores.ValorIss = destValores.ValorIss;
-                    destValores.AliquotaSpecified = destValores.AliquotaSpecified;
-                    destValores.Aliquota = destValores.Aliquota;
-                    destValores.DescontoIncondicionadoSpecified = destValores.DescontoIncondicionadoSpecified;
-                    destValores.DescontoIncondicionado = destValores.DescontoIncondicionado;
-                    destValores.DescontoCondicionadoSpecified = destValores.DescontoCondicionadoSpecified;
-                    destValores.DescontoCondicionado = destValores.DescontoCondicionado;
+                    destValores.ValorPisSpecified = origValores.ValorPisSpecified;
+                    destValores.ValorPis = origValores.ValorPis;
+                    destValores.ValorCofinsSpecified = origValores.ValorCofinsSpecified;
+                    destValores.ValorCofins = origValores.ValorCofins;
+                    destValores.ValorInssSpecified = origValores.ValorInssSpecified;
+                    destValores.ValorInss = origValores.ValorInss;
+                    destValores.ValorIrSpecified = origValores.ValorIrSpecified;
+                    destValores.ValorIr = origValores.ValorIr;
+                    destValores.ValorCsllSpecified = origValores.ValorCsllSpecified;
+                    destValores.ValorCsll = origValores.ValorCsll;
+                    destValores.OutrasRetencoesSpecified = origValores.OutrasRetencoesSpecified;
+                    destValores.OutrasRetencoes = origValores.OutrasRetencoes;
+                    destValores.ValorIssSpecified = origValores.ValorIssSpecified;
+                    destValores.ValorIss = origValores.ValorIss;
+                    destValores.AliquotaSpecified = origValores.AliquotaSpecified;
+                    destValores.Aliquota = origValores.Aliquota;
+                    destValores.DescontoIncondicionadoSpecified = origValores.DescontoIncondicionadoSpecified;
+                    destValores.DescontoIncondicionado = origValores.DescontoIncondicionado;
+                    destValores.DescontoCondicionadoSpecified = origValores.DescontoCondicionadoSpecified;
+                    destValores.DescontoCondicionado = origValores.DescontoCondicionado;
                 }
 
                 destServico.IssRetido = origServico.IssRetido;
-                destServico.ResponsavelRetencaoSpecified = destServico.ResponsavelRetencaoSpecified;
-                destServico.ResponsavelRetencao = destServico.ResponsavelRetencao;
+                destServico.ResponsavelRetencaoSpecified = origServico.ResponsavelRetencaoSpecified;
+                destServico.ResponsavelRetencao = origServico.ResponsavelRetencao;
                 destServico.ItemListaServico = origServico.ItemListaServico;
                 destServico.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
                 // CodigoCnae passes through Convert.ToInt32; a value outside the int range throws.
