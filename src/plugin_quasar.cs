@@ -39,6 +39,11 @@ namespace plugins
             return sslPolicyErrors == SslPolicyErrors.None;
         }
 
+        static plugin_quasar()
+        {
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
+        }
+
         private static string OcultaCredenciais(string xml)
         {
             return Regex.Replace(xml, "<((?:\\w+:)?(?:Senha|FraseSecreta))>[^<]*</\\1>", "<$1>***</$1>");
