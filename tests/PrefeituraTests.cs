@@ -174,9 +174,10 @@ namespace plugin_quasar.Tests
         public void LoteECancelamentoAssinadosSaoAceitos()
         {
             string rps;
-            XmlDocument lote = EnviaLote(out rps, certificado: Certificado());
+            X509Certificate2 certificado = Certificado();
+            XmlDocument lote = EnviaLote(out rps, certificado: certificado);
             string numero = Valor(ConsultaLote(Valor(lote, "Protocolo")), "Numero");
-            XmlDocument cancelamento = Cancela(numero, Certificado());
+            XmlDocument cancelamento = Cancela(numero, certificado);
 
             Assert.Empty(cancelamento.GetElementsByTagName("MensagemRetorno", "*"));
             Assert.Equal(numero, Valor(cancelamento, "Numero"));

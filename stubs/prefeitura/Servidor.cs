@@ -15,6 +15,9 @@ namespace prefeitura
     {
         private const string NAMESPACE = "http://servico.nfse.quasar/";
         private const string RAIZ = " xmlns:ns2=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:ns3=\"http://www.abrasf.org.br/nfse.xsd\">";
+        private const string DATA_HORA = "yyyy-MM-ddTHH:mm:ss";
+        private const string NAO_AUTORIZADO = "Prestador não autorizado: frase secreta ou senha inválida";
+        private const string CORRECAO_NAO_AUTORIZADO = "Informe a frase secreta e a senha cadastradas no município";
 
         private class Prestador
         {
@@ -90,7 +93,7 @@ namespace prefeitura
                 string resposta;
                 lock (trava)
                 {
-                    resposta = Executa(operacao.LocalName, requisicao);
+                    resposta = Executa(operacao.LocalName, requisicao.DocumentElement);
                 }
                 corpo = "<ns:" + operacao.LocalName + "Response xmlns:ns=\"" + NAMESPACE + "\"><return>" + SecurityElement.Escape(resposta) + "</return></ns:" + operacao.LocalName + "Response>";
                 contexto.Response.StatusCode = 200;
@@ -107,7 +110,7 @@ namespace prefeitura
             contexto.Response.Close();
         }
 
-        private string Executa(string operacao, XmlDocument requisicao)
+        private string Executa(string operacao, XmlElement requisicao)
         {
             switch (operacao)
             {
@@ -120,9 +123,9 @@ namespace prefeitura
             throw new InvalidOperationException("Operação desconhecida: " + operacao);
         }
 
-        private static string Valor(XmlNode no, string nome)
+        private static string Valor(XmlElement no, string nome)
         {
-            XmlNodeList lista = (no is XmlDocument) ? ((XmlDocument)no).GetElementsByTagName(nome, "*") : ((XmlElement)no).GetElementsByTagName(nome, "*");
+            XmlNodeList lista = no.GetElementsByTagName(nome, "*");
             return lista.Count > 0 ? lista[0].InnerText : null;
         }
 
@@ -137,10 +140,11 @@ namespace prefeitura
                 (correcao != null ? Texto("Correcao", correcao) : "") + "</MensagemRetorno></ListaMensagemRetorno></" + raiz + ">";
         }
 
-        // Prestador identificado por CpfCnpj, com a frase secreta e a senha cadastradas.
-        private Prestador Autentica(XmlNode prestadorXml)
+        // Prestador do elemento, identificado por CpfCnpj, com a frase secreta e a senha cadastradas.
+        private Prestador Autentica(XmlElement no)
         {
             Prestador prestador;
+            XmlElement prestadorXml = (XmlElement)no.GetElementsByTagName("Prestador", "*")[0];
             string cnpj = Valor(prestadorXml, "Cnpj") ?? Valor(prestadorXml, "Cpf") ?? "";
             if (prestadores.TryGetValue(cnpj, out prestador) && prestador.Campos[2] == Valor(prestadorXml, "FraseSecreta") && prestador.Campos[3] == Valor(prestadorXml, "Senha"))
             {
@@ -155,7 +159,7 @@ namespace prefeitura
             return long.TryParse(texto, out numero) ? numero : -1;
         }
 
-        private string RecepcionarLoteRps(XmlDocument requisicao)
+        private string RecepcionarLoteRps(XmlElement requisicao)
         {
             const string raiz = "EnviarLoteRpsResposta";
             XmlNodeList declaracoes = requisicao.GetElementsByTagName("InfDeclaracaoPrestacaoServico", "*");
@@ -168,10 +172,10 @@ namespace prefeitura
             string protocolo = (sequenciaProtocolo + 1).ToString();
             foreach (XmlElement declaracao in declaracoes)
             {
-                Prestador prestador = Autentica(declaracao.GetElementsByTagName("Prestador", "*")[0]);
+                Prestador prestador = Autentica(declaracao);
                 if (prestador == null)
                 {
-                    return Erro(raiz, "E157", "Prestador não autorizado: frase secreta ou senha inválida", "Informe a frase secreta e a senha cadastradas no município");
+                    return Erro(raiz, "E157", NAO_AUTORIZADO, CORRECAO_NAO_AUTORIZADO);
                 }
                 XmlElement identificacao = (XmlElement)declaracao.GetElementsByTagName("IdentificacaoRps", "*")[0];
                 novas.Add(new Nfse
@@ -192,17 +196,17 @@ namespace prefeitura
                 nota.Numero = ++sequenciaNfse;
                 notas.Add(nota);
             }
-            return "<" + raiz + RAIZ + Texto("NumeroLote", Valor(requisicao, "NumeroLote")) + Texto("DataRecebimento", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")) +
+            return "<" + raiz + RAIZ + Texto("NumeroLote", Valor(requisicao, "NumeroLote")) + Texto("DataRecebimento", DateTime.Now.ToString(DATA_HORA)) +
                 Texto("Protocolo", protocolo) + "<ListaMensagemRetorno></ListaMensagemRetorno></" + raiz + ">";
         }
 
-        private string ConsultarLoteRps(XmlDocument requisicao)
+        private string ConsultarLoteRps(XmlElement requisicao)
         {
             const string raiz = "ConsultarLoteRpsResposta";
-            Prestador prestador = Autentica(requisicao.GetElementsByTagName("Prestador", "*")[0]);
+            Prestador prestador = Autentica(requisicao);
             if (prestador == null)
             {
-                return Erro(raiz, "E157", "Prestador não autorizado: frase secreta ou senha inválida", "Informe a frase secreta e a senha cadastradas no município");
+                return Erro(raiz, "E157", NAO_AUTORIZADO, CORRECAO_NAO_AUTORIZADO);
             }
 
             string protocolo = Valor(requisicao, "Protocolo");
@@ -211,7 +215,7 @@ namespace prefeitura
             {
                 string[] p = prestador.Campos;
                 lista.Append("<CompNfse><Nfse versao=\"2.00\"><InfNfse Id=\"nfse" + nota.Numero + "\">" + Texto("Numero", nota.Numero) + Texto("CodigoVerificacao", nota.CodigoVerificacao) +
-                    Texto("DataEmissao", nota.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss")) +
+                    Texto("DataEmissao", nota.DataEmissao.ToString(DATA_HORA)) +
                     "<PrestadorServico><IdentificacaoPrestador><CpfCnpj>" + Texto("Cnpj", p[0]) + "</CpfCnpj>" + Texto("InscricaoMunicipal", p[1]) + "</IdentificacaoPrestador>" +
                     Texto("RazaoSocial", p[4]) + "<Endereco>" + Texto("Endereco", p[5]) + Texto("Numero", p[6]) + Texto("Bairro", p[7]) + Texto("CodigoMunicipio", p[8]) +
                     Texto("Uf", p[9]) + Texto("Cep", p[10]) + "</Endereco></PrestadorServico>" +
@@ -229,21 +233,21 @@ namespace prefeitura
         private static string NfseResumida(Nfse nota, bool comRps)
         {
             return "<CompNfse><Nfse><InfNfse>" + Texto("Numero", nota.Numero) + Texto("CodigoControle", nota.CodigoVerificacao) +
-                Texto("DataEmissao", nota.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss")) +
+                Texto("DataEmissao", nota.DataEmissao.ToString(DATA_HORA)) +
                 (comRps ? "<IdentificacaoRps>" + Texto("Numero", nota.RpsNumero) + Texto("Serie", nota.RpsSerie) + Texto("Tipo", nota.RpsTipo) + "</IdentificacaoRps>" : "") +
                 "</InfNfse></Nfse></CompNfse>";
         }
 
-        private string ConsultarNfsePorRps(XmlDocument requisicao)
+        private string ConsultarNfsePorRps(XmlElement requisicao)
         {
             const string raiz = "ConsultarNfseRpsResposta";
-            Prestador prestador = Autentica(requisicao.GetElementsByTagName("Prestador", "*")[0]);
+            Prestador prestador = Autentica(requisicao);
             if (prestador == null)
             {
-                return Erro(raiz, "E157", "Prestador não autorizado: frase secreta ou senha inválida", null);
+                return Erro(raiz, "E157", NAO_AUTORIZADO, null);
             }
 
-            long rps = Numero(Valor(requisicao.GetElementsByTagName("IdentificacaoRps", "*")[0], "Numero"));
+            long rps = Numero(Valor((XmlElement)requisicao.GetElementsByTagName("IdentificacaoRps", "*")[0], "Numero"));
             Nfse nota = notas.FindLast(n => n.Prestador == prestador && Numero(n.RpsNumero) == rps);
             if (nota == null)
             {
@@ -252,13 +256,13 @@ namespace prefeitura
             return "<" + raiz + RAIZ + NfseResumida(nota, true) + "</" + raiz + ">";
         }
 
-        private string ConsultarNfseFaixa(XmlDocument requisicao)
+        private string ConsultarNfseFaixa(XmlElement requisicao)
         {
             const string raiz = "ConsultarNfseFaixaResposta";
-            Prestador prestador = Autentica(requisicao.GetElementsByTagName("Prestador", "*")[0]);
+            Prestador prestador = Autentica(requisicao);
             if (prestador == null)
             {
-                return Erro(raiz, "E157", "Prestador não autorizado: frase secreta ou senha inválida", "Informe a frase secreta e a senha cadastradas no município");
+                return Erro(raiz, "E157", NAO_AUTORIZADO, CORRECAO_NAO_AUTORIZADO);
             }
 
             long inicial = Numero(Valor(requisicao, "NumeroNfseInicial")), final = Numero(Valor(requisicao, "NumeroNfseFinal"));
@@ -274,7 +278,7 @@ namespace prefeitura
             return "<" + raiz + RAIZ + "<ListaNfse>" + lista + "</ListaNfse></" + raiz + ">";
         }
 
-        private string CancelarNfse(XmlDocument requisicao)
+        private string CancelarNfse(XmlElement requisicao)
         {
             const string raiz = "CancelarNfseResposta";
             long numero = Numero(Valor(requisicao, "Numero"));
@@ -293,7 +297,7 @@ namespace prefeitura
             return "<" + raiz + RAIZ + "<RetCancelamento><NfseCancelamento><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse>" + Texto("Numero", nota.Numero) +
                 "<CpfCnpj>" + Texto("Cnpj", cnpj) + "</CpfCnpj>" + Texto("InscricaoMunicipal", nota.Prestador.Campos[1]) + Texto("CodigoMunicipio", nota.Prestador.Campos[8]) +
                 "</IdentificacaoNfse>" + Texto("CodigoCancelamento", Valor(requisicao, "CodigoCancelamento")) + "</InfPedidoCancelamento></Pedido>" +
-                Texto("DataHora", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")) + "</Confirmacao></NfseCancelamento></RetCancelamento></" + raiz + ">";
+                Texto("DataHora", DateTime.Now.ToString(DATA_HORA)) + "</Confirmacao></NfseCancelamento></RetCancelamento></" + raiz + ">";
         }
     }
 }
