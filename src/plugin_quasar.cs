@@ -335,6 +335,7 @@ namespace plugins
                     if (Nfse_Numero == null || Nfse_Numero.Count == 0)
                     {
                         XmlNodeList errosTag = doc.GetElementsByTagName("ListaMensagemRetorno", "*");
+                        result = "";
                         // An empty ListaMensagemRetorno set with no NFS-e is reported as an empty
                         // reply, with a hint about field lengths.
                         if (errosTag.Count == 0)

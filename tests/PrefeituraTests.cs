@@ -205,6 +205,22 @@ namespace plugin_quasar.Tests
         }
 
         [Fact]
+        public void RpsDesconhecidoTrazSoAMensagemDoMunicipio()
+        {
+            BeltaroConsultarNfseRpsEnvio envio = PluginQuasarTests.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar-nfse-rps.xml");
+            envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "999";
+            string resposta = null;
+            plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+
+            XmlDocument doc = Xml(resposta);
+            Assert.Equal("ConsultarNfseRpsResposta", doc.DocumentElement.LocalName);
+            Assert.Single(doc.GetElementsByTagName("ConsultarNfseRpsResposta", "*"));
+            Assert.Single(doc.GetElementsByTagName("MensagemRetorno", "*"));
+            Assert.Equal("E92", Valor(doc, "Codigo"));
+            Assert.Equal("RPS 999 não encontrado para o prestador", Valor(doc, "Mensagem"));
+        }
+
+        [Fact]
         public void SegundoCancelamentoTrazListaDeErros()
         {
             string rps;
