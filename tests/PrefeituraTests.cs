@@ -82,6 +82,15 @@ namespace plugin_quasar.Tests
             return Xml(resposta);
         }
 
+        private XmlDocument ConsultaRps(string rps)
+        {
+            BeltaroConsultarNfseRpsEnvio envio = PluginQuasarTests.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar-nfse-rps.xml");
+            envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = rps;
+            string resposta = null;
+            plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+            return Xml(resposta);
+        }
+
         // Envia um lote e devolve o numero da primeira NFS-e gerada.
         private string EmiteNfse(out string rps)
         {
@@ -126,12 +135,7 @@ namespace plugin_quasar.Tests
         {
             string rps;
             string numero = EmiteNfse(out rps);
-            BeltaroConsultarNfseRpsEnvio envio = PluginQuasarTests.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar-nfse-rps.xml");
-            envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = rps;
-            string resposta = null;
-            plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
-
-            XmlDocument doc = Xml(resposta);
+            XmlDocument doc = ConsultaRps(rps);
             Assert.Equal(numero, Valor(doc, "Numero", 0));
             Assert.Equal(rps, Valor(doc, "Numero", 1));
             Assert.NotEmpty(Valor(doc, "CodigoVerificacao"));
@@ -207,12 +211,7 @@ namespace plugin_quasar.Tests
         [Fact]
         public void RpsDesconhecidoTrazSoAMensagemDoMunicipio()
         {
-            BeltaroConsultarNfseRpsEnvio envio = PluginQuasarTests.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar-nfse-rps.xml");
-            envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "999";
-            string resposta = null;
-            plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
-
-            XmlDocument doc = Xml(resposta);
+            XmlDocument doc = ConsultaRps("999");
             Assert.Equal("ConsultarNfseRpsResposta", doc.DocumentElement.LocalName);
             Assert.Single(doc.GetElementsByTagName("ConsultarNfseRpsResposta", "*"));
             Assert.Single(doc.GetElementsByTagName("MensagemRetorno", "*"));
