@@ -97,9 +97,8 @@ namespace plugins
             proxy_quasar.IssDigitalControllerService producaoinfqsr = new proxy_quasar.IssDigitalControllerService();
 
             producaoinfqsr.Url = url;
-            // The client certificate is attached only for https URLs. With certificado null on an
-            // https URL, a null entry would be added to the collection.
-            if (url.StartsWith("https")) // somente se for https
+            // The client certificate is attached only for https URLs, and only when one is given.
+            if (url.StartsWith("https") && certificado != null) // somente se for https
             {
                 producaoinfqsr.ClientCertificates.Add(certificado);
             }
@@ -193,7 +192,7 @@ namespace plugins
             // < VALIDA XML
             proxy_quasar.IssDigitalControllerService producaoinfqsr = new proxy_quasar.IssDigitalControllerService();
             producaoinfqsr.Url = url;
-            if (url.StartsWith("https")) // somente se for https
+            if (url.StartsWith("https") && certificado != null) // somente se for https
             {
                 producaoinfqsr.ClientCertificates.Add(certificado);
             }
@@ -240,9 +239,9 @@ namespace plugins
                     {
                         if (_xmlNode.ChildNodes.Item(0) != null)
                         {
-                            Codigo = (_xmlNode.ChildNodes.Item(0) != null) ? _xmlNode.ChildNodes.Item(0).InnerText : Codigo;
-                            Mensagem = (_xmlNode.ChildNodes.Item(1) != null) ? _xmlNode.ChildNodes.Item(1).InnerText : Mensagem;
-                            Correcao = (_xmlNode.ChildNodes.Item(2) != null) ? _xmlNode.ChildNodes.Item(2).InnerText : Correcao;
+                            Codigo = (_xmlNode.ChildNodes.Item(0) != null) ? _xmlNode.ChildNodes.Item(0).InnerXml : Codigo;
+                            Mensagem = (_xmlNode.ChildNodes.Item(1) != null) ? _xmlNode.ChildNodes.Item(1).InnerXml : Mensagem;
+                            Correcao = (_xmlNode.ChildNodes.Item(2) != null) ? _xmlNode.ChildNodes.Item(2).InnerXml : Correcao;
 
                             result = result + "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Mensagem + "</Mensagem><Correcao>" + Correcao + "</Correcao></MensagemRetorno>";
                         }
@@ -294,7 +293,7 @@ namespace plugins
             // < VALIDA XML
             proxy_quasar.IssDigitalControllerService producaoinfqsr = new proxy_quasar.IssDigitalControllerService();
             producaoinfqsr.Url = url;
-            if (url.StartsWith("https")) // somente se for https
+            if (url.StartsWith("https") && certificado != null) // somente se for https
             {
                 producaoinfqsr.ClientCertificates.Add(certificado);
             }
@@ -352,7 +351,7 @@ namespace plugins
                             // and a shorter Mensagem list throws into the catch.
                             for (int i = 0; i < errosCode.Count; i++)
                             {
-                                result = result + "<MensagemRetorno><Codigo>" + errosCode[i].InnerText + "</Codigo><Mensagem>" + errosMessage[i].InnerText + "</Mensagem></MensagemRetorno>";
+                                result = result + "<MensagemRetorno><Codigo>" + errosCode[i].InnerXml + "</Codigo><Mensagem>" + errosMessage[i].InnerXml + "</Mensagem></MensagemRetorno>";
                             }
 
                         }
@@ -398,7 +397,7 @@ namespace plugins
             // < VALIDA XML
             proxy_quasar.IssDigitalControllerService producaoinfqsr = new proxy_quasar.IssDigitalControllerService();
             producaoinfqsr.Url = url;
-            if (url.StartsWith("https")) // somente se for https
+            if (url.StartsWith("https") && certificado != null) // somente se for https
             {
                 producaoinfqsr.ClientCertificates.Add(certificado);
             }
@@ -450,7 +449,7 @@ namespace plugins
                             XmlNodeList errosCorrecao = fdoc.GetElementsByTagName("correcao", "*");
                             for (int i = 0; i < errosCode.Count; i++)
                             {
-                                result = result + "<MensagemRetorno><Codigo>" + errosCode[i].InnerText + "</Codigo><Mensagem>" + errosMessage[i].InnerText + "</Mensagem></MensagemRetorno>";
+                                result = result + "<MensagemRetorno><Codigo>" + errosCode[i].InnerXml + "</Codigo><Mensagem>" + errosMessage[i].InnerXml + "</Mensagem></MensagemRetorno>";
                             }
 
                             Log.WriteLine("RESP " + result);
@@ -507,7 +506,7 @@ namespace plugins
             producaoinfqsr = new proxy_quasar.IssDigitalControllerService();
 
             producaoinfqsr.Url = url;
-            if (url.StartsWith("https")) // somente se for https
+            if (url.StartsWith("https") && certificado != null) // somente se for https
             {
                 producaoinfqsr.ClientCertificates.Add(certificado);
             }
@@ -553,7 +552,7 @@ namespace plugins
                         XmlNodeList errosCorrecao = doc.GetElementsByTagName("correcao", "*");
                         for (int i = 0; i < errosCode.Count; i++)
                         {
-                            result_erros = result_erros + "<MensagemRetorno><Codigo>" + errosCode[i].InnerText + "</Codigo><Mensagem>" + errosMessage[i].InnerText + "</Mensagem></MensagemRetorno>";
+                            result_erros = result_erros + "<MensagemRetorno><Codigo>" + errosCode[i].InnerXml + "</Codigo><Mensagem>" + errosMessage[i].InnerXml + "</Mensagem></MensagemRetorno>";
                         }
 
                         // This logs the raw reply, not the built result_erros.
@@ -1275,9 +1274,7 @@ namespace plugins
                 resp.Pedido.InfPedidoCancelamento.CodigoCancelamentoSpecified = true;
                 resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfsetipos.tcIdentificacaoNfse();
                 resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                // The service's CpfCnpj choice is ignored and the identifier is always labelled
-                // Cpf.
-                resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cpf;
+                resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = (quasar_resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfse_quasar.ItemChoiceType.Cpf) ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
                 resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = quasar_resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
                 resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = quasar_resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
                 resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = quasar_resp.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
@@ -1465,8 +1462,7 @@ namespace plugins
             {
                 dest.Prestador = new nfsetipos.tcIdentificacaoPrestador();
                 dest.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                // The provider is always labelled Cpf, as in the cancel response.
-                dest.Prestador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cpf;
+                dest.Prestador.CpfCnpj.ItemElementName = (orig.Prestador.CpfCnpj.ItemElementName == nfse_quasar.ItemChoiceType.Cpf) ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
                 dest.Prestador.CpfCnpj.Item = orig.Prestador.CpfCnpj.Item;
                 dest.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
             }

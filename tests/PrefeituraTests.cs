@@ -116,6 +116,10 @@ namespace plugin_quasar.Tests
             Assert.NotEmpty(Valor(resposta, "Protocolo"));
             Assert.Equal("1", Valor(resposta, "NumeroLote"));
             Assert.Empty(resposta.GetElementsByTagName("ListaMensagemRetorno", "*"));
+
+            // Sem certificado, o lote segue para um endereco https como para um http.
+            string semCertificado = null;
+            Assert.Throws<WebException>(() => plugin.BeltaroEnviarLoteRps(PluginQuasarTests.Carrega<BeltaroEnviarLoteRpsEnvio>("enviar-lote.xml"), "https://127.0.0.1:1/nfse", null, ref semCertificado));
         }
 
         [Fact]
