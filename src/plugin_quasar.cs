@@ -587,7 +587,6 @@ namespace plugins
 
             // Convertendo o  cabecalho
             dest.LoteRps = new nfse_quasar.tcLoteRps();
-            orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote = orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
             dest.LoteRps.NumeroLote = orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
             dest.LoteRps.Id = orig.EnviarLoteRpsEnvio.LoteRps.Id;
             dest.LoteRps.versao = "2.00";
@@ -678,7 +677,7 @@ namespace plugins
                 destValores.ValorIssSpecified = origValores.ValorIssSpecified;
                 // Here the Specified flags follow the caller, except Aliquota, which follows the
                 // configurator.
-                destValores.AliquotaSpecified = (EnviarAliquota.Equals("sim", StringComparison.OrdinalIgnoreCase)) ? true : false;
+                destValores.AliquotaSpecified = EnviarAliquota.Equals("sim", StringComparison.OrdinalIgnoreCase);
                 destValores.Aliquota = origValores.Aliquota;
                 destValores.DescontoIncondicionado = origValores.DescontoIncondicionado;
                 destValores.DescontoIncondicionadoSpecified = origValores.DescontoIncondicionadoSpecified;
@@ -909,7 +908,7 @@ namespace plugins
                 destValores.OutrasRetencoesSpecified = true;
                 destValores.ValorIss = origValores.ValorIss;
                 destValores.ValorIssSpecified = true;
-                destValores.AliquotaSpecified = (EnviarAliquota.Equals("sim", StringComparison.OrdinalIgnoreCase)) ? true : false;
+                destValores.AliquotaSpecified = EnviarAliquota.Equals("sim", StringComparison.OrdinalIgnoreCase);
                 destValores.Aliquota = origValores.Aliquota;
                 destValores.DescontoIncondicionado = origValores.DescontoIncondicionado;
                 destValores.DescontoIncondicionadoSpecified = true;
